@@ -58,20 +58,19 @@ namespace VistaDB.Provider
 
                 foreach (string line in lines.Skip(1))
                 {
-                    string[] fields = line.Split('\t');
-
                     if (line.Length == 0)
                     {
                         table = null;
                     }
                     else if (table == null)
                     {
-                        table = new List<string[]> { fields.Skip(1).ToArray() };
-                        this.Tables[fields[0]] = table;
+                        string[] header = line.Split('\t');
+                        table = new List<string[]> { header.Skip(1).ToArray() };
+                        this.Tables[header[0]] = table;
                     }
                     else
                     {
-                        table.Add(fields);
+                        table.Add(line.Split('\t'));
                     }
                 }
 

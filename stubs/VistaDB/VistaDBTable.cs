@@ -104,14 +104,10 @@ namespace VistaDB.Provider
             string[] parts = key.Split(new[] { ':' }, 2);
             int column = Array.IndexOf(this.columns, parts[0]);
 
-            this.current = this.set.FindIndex(row => row[column] == parts[1]);
+            int found = this.set.FindIndex(row => row[column] == parts[1]);
 
-            if (this.current < 0)
-            {
-                this.current = this.set.Count;
-            }
-
-            return this.current < this.set.Count;
+            this.current = found < 0 ? this.set.Count : found;
+            return found >= 0;
         }
     }
 }
