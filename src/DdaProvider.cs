@@ -85,8 +85,15 @@ namespace FTM.Data.DB.DDA
 
             int version;
             int revision;
-            this.GetFileVersion(vista, out version, out revision);
-            vista.Close();
+
+            try
+            {
+                this.GetFileVersion(vista, out version, out revision);
+            }
+            finally
+            {
+                vista.Close();
+            }
 
             return new FileDescriptor(version, revision);
         }
@@ -116,21 +123,27 @@ namespace FTM.Data.DB.DDA
 
             Guid projectId = Guid.Empty;
 
-            var setting = new VistaDBTable(vista, "Setting");
-            setting.Open();
-
-            var filter = setting.ColumnName(2) + "='ProjectID'";
-
-            if (setting.SetFilter(filter) && !setting.EndOfSet())
+            try
             {
-                // Guid.Empty is returned when no ProjectID row matches or its value does not
-                // parse.
-                Guid.TryParse(setting.GetString(2), out projectId);
-            }
+                var setting = new VistaDBTable(vista, "Setting");
+                setting.Open();
 
-            setting.ClearFilter();
-            setting.Close();
-            vista.Close();
+                var filter = setting.ColumnName(1) + "='ProjectID'";
+
+                if (setting.SetFilter(filter) && !setting.EndOfSet())
+                {
+                    // Guid.Empty is returned when no ProjectID row matches or its value does not
+                    // parse.
+                    Guid.TryParse(setting.GetString(2), out projectId);
+                }
+
+                setting.ClearFilter();
+                setting.Close();
+            }
+            finally
+            {
+                vista.Close();
+            }
 
             return projectId;
         }
@@ -151,7 +164,7 @@ namespace FTM.Data.DB.DDA
                 int.TryParse(setting.GetString(2), out version);
             }
 
-            var filter = setting.ColumnName(2) + "='FileRevision'";
+            var filter = setting.ColumnName(1) + "='FileRevision'";
 
             if (setting.SetFilter(filter) && !setting.EndOfSet())
             {
@@ -184,7 +197,7 @@ namespace FTM.Data.DB.DDA
             VistaDBTable setting = new VistaDBTable(vista, "Setting");
             setting.Open();
 
-            var filter = setting.ColumnName(2) + "='HomePerson'";
+            var filter = setting.ColumnName(1) + "='HomePerson'";
             int id;
 
             // HomePersonName is left unset when there is no HomePerson setting, its value is not
@@ -227,8 +240,10 @@ namespace FTM.Data.DB.DDA
 
                 // The path is quoted so that a filename with spaces reaches convert.exe as a
                 // single argument.
-                var process = Process.Start(new ProcessStartInfo(Path.Combine(Application.StartupPath, "convert.exe"), args.ToString()) { UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true });
-                process.WaitForExit();
+                using (var process = Process.Start(new ProcessStartInfo(Path.Combine(Application.StartupPath, "convert.exe"), args.ToString()) { UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true }))
+                {
+                    process.WaitForExit();
+                }
 
                 using (var stream = mmf.CreateViewStream())
                 {
@@ -254,9 +269,11 @@ namespace FTM.Data.DB.DDA
                 args.Append(filename);
                 args.Append("\"");
 
-                var process = Process.Start(new ProcessStartInfo(Path.Combine(Application.StartupPath, "convert.exe"), args.ToString()) { UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true });
-                // Process.Start can return null; the ?. then skips the wait.
-                process?.WaitForExit();
+                using (var process = Process.Start(new ProcessStartInfo(Path.Combine(Application.StartupPath, "convert.exe"), args.ToString()) { UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true }))
+                {
+                    // Process.Start can return null; the ?. then skips the wait.
+                    process?.WaitForExit();
+                }
 
                 using (var stream = mmf.CreateViewStream())
                 {
@@ -286,8 +303,10 @@ namespace FTM.Data.DB.DDA
                 StringBuilder args = new StringBuilder();
                 args.AppendFormat("/pid \"{0}\"", filename);
 
-                var process = Process.Start(new ProcessStartInfo(Path.Combine(Application.StartupPath, "convert.exe"), args.ToString()) { UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true });
-                process.WaitForExit();
+                using (var process = Process.Start(new ProcessStartInfo(Path.Combine(Application.StartupPath, "convert.exe"), args.ToString()) { UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true }))
+                {
+                    process.WaitForExit();
+                }
 
                 using (var stream = mmf.CreateViewStream())
                 {

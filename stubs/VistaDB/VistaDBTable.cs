@@ -44,12 +44,9 @@ namespace VistaDB.Provider
             return this.rows.Count;
         }
 
-        /// <summary>
-        /// Counts columns from 1, unlike GetString(int).
-        /// </summary>
         public string ColumnName(int n)
         {
-            return this.columns[n - 1];
+            return this.columns[n];
         }
 
         /// <summary>
@@ -82,9 +79,6 @@ namespace VistaDB.Provider
             return this.current >= this.set.Count;
         }
 
-        /// <summary>
-        /// Counts columns from 0, unlike ColumnName.
-        /// </summary>
         public string GetString(int n)
         {
             return this.set[this.current][n];
