@@ -20,23 +20,23 @@ namespace FTM.Data.DB.DDA
         /// </summary>
         public override bool CanOpen(string filename)
         {
-            byte[] buff1 = { 04, 00, 03, 00, 00, 00, 00, 00, 00, 00, 04, 00, 00, 00, 00, 00, 00, 0x80 };
-            byte[] buff2 = new byte[18];
+            byte[] signature = { 04, 00, 03, 00, 00, 00, 00, 00, 00, 00, 04, 00, 00, 00, 00, 00, 00, 0x80 };
+            byte[] header = new byte[signature.Length];
 
             try
             {
                 // FileShare.None makes the open fail with IOException while another process has
                 // the file open, and CanOpen then reports false.
-                using (var fs = new FileStream(filename, FileMode.Open, FileSystemRights.ReadData, FileShare.None, buff2.Length, FileOptions.SequentialScan))
+                using (var fs = new FileStream(filename, FileMode.Open, FileSystemRights.ReadData, FileShare.None, header.Length, FileOptions.SequentialScan))
                 {
-                    fs.Read(buff2, 0, (int)buff2.Length);
+                    fs.Read(header, 0, header.Length);
                     fs.Close();
                 }
 
                 // Only an exact match of all 18 leading bytes is accepted. A file shorter than 18
-                // bytes leaves zeros at the end of buff2, so it never matches, because the last
+                // bytes leaves zeros at the end of header, so it never matches, because the last
                 // expected byte is 0x80.
-                return buff2.SequenceEqual(buff1) ? true : false;
+                return header.SequenceEqual(signature);
             }
             catch (IOException)
             {
