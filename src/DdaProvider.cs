@@ -228,8 +228,6 @@ namespace FTM.Data.DB.DDA
     {
         public override FileDescriptor GetFileDescriptor(string filename)
         {
-            FileDescriptor fd = null;
-
             // The map is created before the converter starts, so the child process can open it by
             // name. It is read only after WaitForExit, once the converter has written to it. The
             // layout is three Int32 values: version, revision and year, 12 bytes of the 256.
@@ -253,11 +251,9 @@ namespace FTM.Data.DB.DDA
                     int revision = reader.ReadInt32();
                     int year = reader.ReadInt32();
 
-                    fd = new FileDescriptor(version, revision, year);
+                    return new FileDescriptor(version, revision, year);
                 }
             }
-
-            return fd;
         }
 
         public override FtmFileInfo GetFileInfo(string filename)
@@ -296,8 +292,6 @@ namespace FTM.Data.DB.DDA
 
         public override Guid GetProjectID(string filename)
         {
-            Guid projectId = Guid.Empty;
-
             using (var mmf = MemoryMappedFile.CreateNew("ftmconvert", 256))
             {
                 StringBuilder args = new StringBuilder();
@@ -312,11 +306,9 @@ namespace FTM.Data.DB.DDA
                 {
                     // Guid.Parse throws FormatException on a malformed answer, unlike the base
                     // class, which falls back to Guid.Empty.
-                    projectId = Guid.Parse(new BinaryReader(stream).ReadString());
+                    return Guid.Parse(new BinaryReader(stream).ReadString());
                 }
             }
-
-            return projectId;
         }
     }
 
