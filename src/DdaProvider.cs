@@ -326,22 +326,21 @@ namespace FTM.Data.DB.DDA
             db.Password = DbUtil.GetB(counter);
             db.Cypher = CypherType.None;
 
-            bool exit = false;
+            bool connected = false;
 
-            while (!exit)
+            while (!connected)
             {
                 try
                 {
-                    exit = db.Connect();
+                    connected = db.Connect();
                     // The break ends the loop even when Connect returns false, so its result is
                     // returned rather than retried with the same password.
                     break;
                 }
                 catch (VistaDBException ex)
                 {
-                    var ok = ex.Message.Contains("176");
                     // A counter of 1 means both passwords have been tried.
-                    if (counter == 1 || !ok)
+                    if (counter == 1 || !ex.Message.Contains("176"))
                     {
                         throw;
                     }
@@ -350,7 +349,7 @@ namespace FTM.Data.DB.DDA
                 }
             }
 
-            return exit;
+            return connected;
         }
     }
 }
